@@ -2,6 +2,26 @@ using System;
 
 namespace BelraTix.Models
 {
+    /// <summary>
+    /// Card ranks numbered 1 to 13, so the ace is 1 and the king 13.
+    /// </summary>
+    public enum Rank
+    {
+        Ace = 1,
+        Two,
+        Three,
+        Four,
+        Five,
+        Six,
+        Seven,
+        Eight,
+        Nine,
+        Ten,
+        Jack,
+        Queen,
+        King
+    }
+
     public enum Suit
     {
         Club,

@@ -203,7 +203,7 @@ public sealed class BlackjackGame
     {
         hand ??= ActiveHand;
         if (hand is null || RoundComplete) return false;
-        if (InsurancePending) return action is StrategyAction.Insure or StrategyAction.NoInsurance;
+        if (InsurancePending) return action is StrategyAction.Insure or StrategyAction.DontInsure;
         if (hand.IsCompleted) return false;
         return action switch
         {
@@ -218,7 +218,7 @@ public sealed class BlackjackGame
 
     private PlayerActionResult HandleInsurance(StrategyAction action, bool recordDecision)
     {
-        if (action is not (StrategyAction.Insure or StrategyAction.NoInsurance))
+        if (action is not (StrategyAction.Insure or StrategyAction.DontInsure))
             return new(false, "Choose Insurance or No Insurance first.");
         var expected = StrategyService.RecommendInsurance(TrueCount, _state.Settings.UseDeviations);
         var correct = expected == action;

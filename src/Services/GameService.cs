@@ -33,4 +33,9 @@ namespace BelraTix.Services
         /// </summary>
         HitOrStand
     }
+
+    /// <summary>
+    /// Whether a player's choice matched the strategy, with the message explaining it.
+    /// </summary>
+    public sealed record PlayerActionResult(bool Correct, string Message);
 }
