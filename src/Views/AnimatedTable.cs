@@ -60,7 +60,7 @@ internal sealed class AnimatedTable : Canvas
     {
         cancellation.ThrowIfCancellationRequested();
         var animated = durationMs > 0;
-        if (frame.Change == TableChange.Start) { Clear(); _initialDeal = true; }
+        if (frame.Change == TableChange.Reset) { Clear(); _initialDeal = true; }
         // The initial-deal phone spacing holds only until a hand takes focus or the dealer has a
         // second card.
         if (frame.Change == TableChange.Focus || frame.DealerCards.Length > 1) _initialDeal = false;

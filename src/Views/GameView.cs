@@ -36,6 +36,69 @@ public sealed class GameView : UserControl
     internal double PresentedBankroll => (_presentation ?? Game.Snapshot()).Bankroll;
     private bool GesturesAllowed => !_window.State.Preferences.UseButtons && !IsAnimating && _overlay.Visibility != Visibility.Visible;
 
+    public GameView(MainWindow window, IEnumerable<Card>? initialShoe = null)
+    {
+        _window = window;
+        Game = new BlackjackGame(window.State, initialShoe);
+        AnimationCompletion = Task.CompletedTask;
+        _root.Children.Add(Ui.ImageBackground("game_dashboard_background.png"));
+        // The transparent background makes the whole table, not just its cards, take the mouse.
+        _table.PhoneLayout = true;
+        _table.HorizontalAlignment = HorizontalAlignment.Left;
+        _table.VerticalAlignment = VerticalAlignment.Top;
+        _table.Background = Brushes.Transparent;
+        _root.Children.Add(_table);
+        _tray = (Image)_trayHolder.Child;
+        _tray.Stretch = Stretch.Fill;
+        _trayHolder.Width = 90; _trayHolder.Height = 126;
+        _trayHolder.HorizontalAlignment = HorizontalAlignment.Left;
+        _trayHolder.VerticalAlignment = VerticalAlignment.Top;
+        _trayHolder.MouseLeftButtonUp += OnTrayClick;
+        _root.Children.Add(_trayHolder);
+        var countButton = PhoneUi.PlainButton("Count", ToggleCounts, "#FFFFFF", "#40C098");
+        countButton.Width = 90; countButton.FontSize = 14;
+        _counts = Ui.Text("", 14, "#FFFFFF", true);
+        _countWidget.HorizontalAlignment = HorizontalAlignment.Left;
+        _countWidget.VerticalAlignment = VerticalAlignment.Top;
+        _countWidget.Children.Add(countButton);
+        _countWidget.Children.Add(_counts);
+        _root.Children.Add(_countWidget);
+        _dots.Orientation = Orientation.Horizontal;
+        _dots.HorizontalAlignment = HorizontalAlignment.Center;
+        _dots.VerticalAlignment = VerticalAlignment.Bottom;
+        _dots.Margin = new Thickness(0, 0, 0, 50);
+        _root.Children.Add(_dots);
+        _actions.Width = 100;
+        _actions.VerticalAlignment = VerticalAlignment.Bottom;
+        _actions.Margin = new Thickness(10, 0, 10, 55);
+        _root.Children.Add(_actions);
+        var footer = new Grid { Height = 50, VerticalAlignment = VerticalAlignment.Bottom };
+        var home = PhoneUi.Icon("home.png", "Home", window.ShowHome);
+        home.HorizontalAlignment = HorizontalAlignment.Left;
+        home.Margin = new Thickness(10, 4, 0, 0);
+        var settings = PhoneUi.Icon("settings.png", "Settings", ShowPreferences);
+        settings.HorizontalAlignment = HorizontalAlignment.Right;
+        settings.Margin = new Thickness(0, 4, 10, 0);
+        footer.Children.Add(home);
+        footer.Children.Add(settings);
+        _root.Children.Add(footer);
+        _overlay.Visibility = Visibility.Collapsed;
+        _root.Children.Add(_overlay);
+        Content = _root;
+
+        Focusable = true;
+        PreviewKeyDown += OnKey;
+        _table.MouseLeftButtonDown += OnTableMouseDown;
+        _table.MouseLeftButtonUp += OnTableMouseUp;
+        _table.MouseRightButtonUp += OnTableRightClick;
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        Refresh();
+        // No round has been played yet, so Deal's round-complete guard does not apply here.
+        if (window.State.Settings.Betting) ShowBetDialog();
+        else BeginRound();
+    }
+
     private void HandleGesture(Vector delta)
     {
         if (!GesturesAllowed) return;
@@ -173,7 +236,7 @@ public sealed class GameView : UserControl
                         ? 0
                         : AnimatedTable.DrillDuration(_window.State.Preferences.DealingSpeed),
                     _animationLifetime.Token,
-                    animateMotion: false);
+                    countingFlip: false);
                 _presentation = frame;
                 Refresh();
                 if (frame.Change == TableChange.PlayerCard &&
@@ -459,7 +522,7 @@ public sealed class GameView : UserControl
 
     private void Execute(StrategyAction action, bool alreadyRecorded = false)
     {
-        RunAnimated(() => Game.TakeAction(action, recordStatistics: !alreadyRecorded));
+        RunAnimated(() => Game.TakeAction(action, recordDecision: !alreadyRecorded));
         Focus();
     }
 

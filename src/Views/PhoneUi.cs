@@ -80,7 +80,7 @@ internal static class PhoneUi
         parent.Children.Add(new Border { Height = .3, Background = Ui.Brush("#BFC0C3"), Margin = new(20, 0, 0, 0) });
     }
 
-    public static Border Rounded(UIElement child, double width, double radius = 15, string background = "#FFFFFF")
+    public static Border Rounded(UIElement child, double width = 328, double radius = 15, string background = "#FFFFFF")
     {
         var border = new Border { Width = width, Background = Ui.Brush(background), CornerRadius = new CornerRadius(radius), Child = child };
         // CornerRadius alone does not clip children, so a clip rectangle is rebuilt on every size
@@ -154,6 +154,7 @@ internal sealed class PhonePage : Grid
     public void Choose<T>(string title, IReadOnlyList<T> values, T selected, Action<T> choose, Func<T, string>? format = null)
     {
         var list = new StackPanel { Margin = new Thickness(15, 0, 15, 0) };
+        var selectedIndex = values.IndexOf(selected);
         for (var index = 0; index < values.Count; index++)
         {
             var value = values[index];
@@ -164,6 +165,8 @@ internal sealed class PhonePage : Grid
             // again keeps its new dialog open.
             var button = PhoneUi.PlainButton(label, () => { Dismiss(); choose(value); }, "#1453B4");
             button.Height = 57; button.FontSize = 20;
+            // The current choice is set apart in bold; its text stays as it is.
+            if (index == selectedIndex) button.FontWeight = FontWeights.Bold;
             list.Children.Add(button);
             if (index + 1 < values.Count) list.Children.Add(new Border { Height = .3, Background = Ui.Brush("#BFC0C3") });
         }

@@ -116,13 +116,13 @@ public sealed class SpeedCountingView : UserControl
         body.Children.Add(new Border { Height = .3, Background = Ui.Brush("#BFC0C3"), Margin = new(20, 0, 0, 0) });
         if (!duringSession)
         {
-            Button deckValue = PhoneUi.PlainButton(prefs.SpeedDecks.ToString(), () => Choose("Number of Decks", [2, 4, 6, 8], value => { prefs.SpeedDecks = value; _window.State.Save(); ShowSetup(duringSession); }), "#99999C", "#00000000");
+            Button deckValue = PhoneUi.PlainButton(prefs.SpeedDecks.ToString(), () => Choose("Number of Decks", [2, 4, 6, 8], prefs.SpeedDecks, value => { prefs.SpeedDecks = value; _window.State.Save(); ShowSetup(duringSession); }), "#99999C", "#00000000");
             Grid deckRow = PhoneUi.Row("Number of Decks", deckValue);
             deckRow.Height = 43;
             deckRow.MouseLeftButtonUp += (_, _) => deckValue.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             PhoneUi.AddRow(body, deckRow);
         }
-        Button countValue = PhoneUi.PlainButton(prefs.SpeedHandsBetweenCount.ToString(), () => Choose("Hands Between Count", [ 1, 2, 3, 4], value => { prefs.SpeedHandsBetweenCount = value; _window.State.Save(); ShowSetup(duringSession); }), "#99999C", "#00000000");
+        Button countValue = PhoneUi.PlainButton(prefs.SpeedHandsBetweenCount.ToString(), () => Choose("Hands Between Count", [ 1, 2, 3, 4], prefs.SpeedHandsBetweenCount, value => { prefs.SpeedHandsBetweenCount = value; _window.State.Save(); ShowSetup(duringSession); }), "#99999C", "#00000000");
         Grid countRow = PhoneUi.Row("Hands Between Count", countValue);
         countRow.Height = 43;
         countRow.MouseLeftButtonUp += (_, _) => countValue.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
@@ -156,8 +156,8 @@ public sealed class SpeedCountingView : UserControl
         AutomationProperties.SetName(slider, "Dealing Speed");
         return slider;
     }
-    private void Choose(string title, IReadOnlyList<int> choices, Action<int> select) =>
-        _page.Choose(title, choices, choices[0], select, null);
+    private void Choose(string title, IReadOnlyList<int> choices, int current, Action<int> select) =>
+        _page.Choose(title, choices, current, select, null);
 
     public void Start() { if (!_started && !_lifetime.IsCancellationRequested) StartSession(); }
 
@@ -225,7 +225,7 @@ public sealed class SpeedCountingView : UserControl
                 StrategyAction action = _game.SuggestedAction;
                 // HitOrStand is not a move the drill can play, so it is treated as Stand.
                 if (action == StrategyAction.HitOrStand) action = StrategyAction.Stand;
-                _game.TakeAction(action, suppressAudio: true);
+                _game.TakeAction(action);
             }
         }
         finally
@@ -294,7 +294,7 @@ public sealed class SpeedCountingView : UserControl
             int duration = AnimatedTable.CountingDuration(speed);
             if (frame.Change == TableChange.State && _table.VisibleCardCount > 0)
                 await _table.CollectAsync(duration - 100, _lifetime.Token);
-            await _table.PresentAsync(frame, frame.Change == TableChange.State ? 0 : duration, _lifetime.Token, countingText: true);
+            await _table.PresentAsync(frame, frame.Change == TableChange.State ? 0 : duration, _lifetime.Token, countingFlip: true);
             UpdateTray(frame);
             if (frame.Change == TableChange.State) _handsSinceCheck++;
         }
