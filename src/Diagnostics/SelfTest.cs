@@ -742,13 +742,16 @@ internal static class SelfTest
 
     private static IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject
     {
+        // Each element's template is applied before its children are read, so a screen that was
+        // never laid out is searched through its buttons' and content presenters' children too.
+        (root as FrameworkElement)?.ApplyTemplate();
         var count = VisualTreeHelper.GetChildrenCount(root);
         for (var i = 0; i < count; i++)
         {
             var child = VisualTreeHelper.GetChild(root, i);
             if (child is T match) yield return match;
-            // The search is depth-first over the visual tree only. Elements that are not yet
-            // templated or not connected are not found.
+            // The search is depth-first over the visual tree only. Elements that are not
+            // connected are not found.
             foreach (var descendant in Descendants<T>(child)) yield return descendant;
         }
     }
