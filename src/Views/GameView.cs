@@ -626,9 +626,15 @@ public sealed class GameView : UserControl
 
     private void OnKey(object sender, KeyEventArgs e)
     {
-        // Keys are ignored while any overlay is open, and when they come from a ComboBox so typing
-        // there does not trigger moves.
-        if (e.OriginalSource is ComboBox || _overlay.Visibility == Visibility.Visible) return;
+        // Keys are ignored when they come from a ComboBox so typing there does not trigger moves,
+        // and while any overlay is open, except Y and N while the insurance question is the open
+        // overlay: they close it and answer as YES and NO do. The strategy-error dialog ignores them.
+        if (e.OriginalSource is ComboBox) return;
+        if (_overlay.Visibility == Visibility.Visible)
+        {
+            if (IsAnimating || !Game.InsurancePending || _pendingAction is not null || e.Key is not (Key.Y or Key.N)) return;
+            CloseOverlay();
+        }
         if (e.Key == Key.Space) { Deal(); e.Handled = true; return; }
         StrategyAction? action = e.Key switch
         {
