@@ -423,8 +423,9 @@ public sealed class BlackjackGame
 
     private Card Draw()
     {
-        // An empty shoe is rebuilt mid-round, which also resets the count.
-        if (_shoe.Count == 0) BuildShoe();
+        // An empty shoe is reshuffled mid-round as Shuffle does, so the count restarts from the
+        // cards visible on the table.
+        if (_shoe.Count == 0) Shuffle();
         var last = _shoe.Count - 1;
         var card = _shoe[last];
         _shoe.RemoveAt(last);

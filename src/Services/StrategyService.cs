@@ -20,11 +20,11 @@ public sealed class StrategyService
 
     public StrategyAction Recommend(Hand hand, Card dealerUp, int runningCount, int trueCount, GameSettings settings, bool canSplit)
     {
-        // A split ace either splits again when allowed or stands, and never takes the table's
-        // advice.
+        // A split ace either splits again when it is a pair and the table allows it, or stands, and
+        // never takes the table's advice.
         if (hand.IsSplitAce)
         {
-            return canSplit ? StrategyAction.Split : StrategyAction.Stand;
+            return canSplit && hand.CanSplit ? StrategyAction.Split : StrategyAction.Stand;
         }
 
         var table = settings.UseDeviations

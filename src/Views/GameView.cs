@@ -471,9 +471,9 @@ public sealed class GameView : UserControl
 
     public void Act(StrategyAction action)
     {
-        // Picks "an" for spoken forms that begin with a vowel sound ("an 8", "an 11", "an Ace").
-        // Every other description gets "a".
-        string Article(string? description) => description is "11" or "Ace" or "8" ? "an" : "a";
+        // Picks "an" for spoken forms that begin with a vowel sound ("an 8", "an 11", "an 18",
+        // "an Ace"). Every other description gets "a".
+        string Article(string? description) => description is "11" or "18" or "Ace" or "8" ? "an" : "a";
         if (IsAnimating || _overlay.Visibility == Visibility.Visible || !Game.IsActionAvailable(action)) return;
         var correct = Game.SuggestedAction;
         if (!StrategyService.IsChoiceCorrect(correct, action))

@@ -64,6 +64,9 @@ public class StrategyTests
         pair.IsFromSplit = true;
         Assert.Equal(StrategyAction.Split, Recommend(new GameSettings(), pair, 6));
         Assert.Equal(StrategyAction.Stand, Recommend(new GameSettings(), pair, 6, canSplit: false));
+        var drawn = H(1, 5);
+        drawn.IsFromSplit = true;
+        Assert.Equal(StrategyAction.Stand, Recommend(new GameSettings(), drawn, 6));
     }
 
     [Fact]
