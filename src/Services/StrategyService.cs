@@ -165,7 +165,7 @@ public sealed class StrategyService
         };
     }
 
-    private static bool Compare(int value, string operand, int threshold) => operand switch
+    private static bool Compare(int value, string comparison, int threshold) => comparison switch
     {
         "<" => value < threshold,
         "<=" => value <= threshold,

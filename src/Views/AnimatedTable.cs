@@ -200,20 +200,20 @@ internal sealed class AnimatedTable : Canvas
         if (frame.PlayerHands.Length == 0) return layout;
         // Each hand's width is one card plus 22.5 per extra card, plus another 22.5 when the last
         // card lies sideways; e.g. three cards upright span 135.
-        var heights = frame.PlayerHands.Select(h => 90 + Math.Max(0, h.Cards.Count - 1) * 22.5
+        var widths = frame.PlayerHands.Select(h => 90 + Math.Max(0, h.Cards.Count - 1) * 22.5
             + (RotatedLast(h) ? 22.5 : 0)).ToArray();
         var active = Math.Clamp(frame.ActiveHandIndex, 0, frame.PlayerHands.Length - 1);
-        var sequential = new double[heights.Length];
+        var lefts = new double[widths.Length];
         // The active hand is centred in the 360-wide canvas, and the others are stacked 45 apart
         // on either side of it, so hands after it sit further left.
-        sequential[active] = (360 - heights[active]) / 2;
+        lefts[active] = (360 - widths[active]) / 2;
         for (var i = active - 1; i >= 0; i--)
-            sequential[i] = sequential[i + 1] + heights[i + 1] + 45;
-        for (var i = active + 1; i < sequential.Length; i++)
-            sequential[i] = sequential[i - 1] - heights[i] - 45;
+            lefts[i] = lefts[i + 1] + widths[i + 1] + 45;
+        for (var i = active + 1; i < lefts.Length; i++)
+            lefts[i] = lefts[i - 1] - widths[i] - 45;
         // During the initial deal of two hands, fixed positions are used instead of centring on
         // the active hand.
-        if (initialDeal && sequential.Length == 2) { sequential[0] = 202.5; sequential[1] = 67.5; }
+        if (initialDeal && lefts.Length == 2) { lefts[0] = 202.5; lefts[1] = 67.5; }
         for (var h = 0; h < frame.PlayerHands.Length; h++)
         for (var i = 0; i < frame.PlayerHands[h].Cards.Count; i++)
         {
@@ -222,7 +222,7 @@ internal sealed class AnimatedTable : Canvas
             // A sideways last card shifts one extra step so it clears the card beneath it.
             var overlap = (i + (rotated ? 1 : 0)) * 22.5;
             layout[(hand.Id, i)] = new Placement(hand.Cards[i], false,
-                sequential[h] + overlap, 524 - overlap, 90, rotated ? 90 : 0);
+                lefts[h] + overlap, 524 - overlap, 90, rotated ? 90 : 0);
         }
         return layout;
     }
@@ -255,9 +255,9 @@ internal sealed class AnimatedTable : Canvas
             for (var i = 0; i < hand.Cards.Count; i++)
             {
                 var rotated = i == hand.Cards.Count - 1 && RotatedLast(hand);
-                var o = (i + (rotated ? 1 : 0)) * width / 4;
+                var offset = (i + (rotated ? 1 : 0)) * width / 4;
                 layout[(hand.Id, i)] = new Placement(hand.Cards[i], false,
-                    x + o, 398 - width * 1.39 - o, width, rotated ? 90 : 0);
+                    x + offset, 398 - width * 1.39 - offset, width, rotated ? 90 : 0);
             }
             x += slots[h] * width + width * .45;
         }

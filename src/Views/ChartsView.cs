@@ -21,11 +21,11 @@ public sealed class ChartsView : UserControl
         {
             var content = new Grid();
             content.Children.Add(Ui.Image(file, 320, double.NaN));
-            var title_text = Ui.Text(title, 22, "#FFFFFF", true);
-            title_text.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            title_text.VerticalAlignment = VerticalAlignment.Top;
-            title_text.Margin = new Thickness(0, 20, 0, 0);
-            content.Children.Add(title_text);
+            var titleText = Ui.Text(title, 22, "#FFFFFF", true);
+            titleText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            titleText.VerticalAlignment = VerticalAlignment.Top;
+            titleText.Margin = new Thickness(0, 20, 0, 0);
+            content.Children.Add(titleText);
             var button = PhoneUi.PlainButton("", () => OpenChart(title, source), "#222222", "#00000000");
             // Replacing the content after creation swaps the empty text label for the thumbnail
             // and its overlaid title; zero padding lets the image fill the button.

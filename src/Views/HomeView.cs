@@ -25,15 +25,15 @@ public sealed class HomeView : UserControl
         buttons.Children.Add(drill);
         // Three star columns split the row 1.5 : 0.1 : 3.4, so Charts takes 30%, a 2% gap follows
         // and Achievements takes 68%; Charts stays in column 0 by default.
-        var grid2 = new Grid();
-        grid2.ColumnDefinitions.Add(new() { Width = new GridLength(1.5, GridUnitType.Star) });
-        grid2.ColumnDefinitions.Add(new() { Width = new GridLength(0.1, GridUnitType.Star) });
-        grid2.ColumnDefinitions.Add(new() { Width = new GridLength(3.4, GridUnitType.Star) });
-        grid2.Children.Add(MenuButton("Charts", window.ShowCharts, 50, "#005D51"));
-        var ach = MenuButton("Achievements", window.ShowAchievements, 50, "#005D51");
-        Grid.SetColumn(ach, 2);
-        grid2.Children.Add(ach);
-        buttons.Children.Add(grid2); buttons.Children.Add(MenuButton("Stats", window.ShowStats, 50, "#005D51")); buttons.Children.Add(MenuButton("How this App works...", window.ShowInfo, 50, "#007D73"));
+        var chartsRow = new Grid();
+        chartsRow.ColumnDefinitions.Add(new() { Width = new GridLength(1.5, GridUnitType.Star) });
+        chartsRow.ColumnDefinitions.Add(new() { Width = new GridLength(0.1, GridUnitType.Star) });
+        chartsRow.ColumnDefinitions.Add(new() { Width = new GridLength(3.4, GridUnitType.Star) });
+        chartsRow.Children.Add(MenuButton("Charts", window.ShowCharts, 50, "#005D51"));
+        var achievements = MenuButton("Achievements", window.ShowAchievements, 50, "#005D51");
+        Grid.SetColumn(achievements, 2);
+        chartsRow.Children.Add(achievements);
+        buttons.Children.Add(chartsRow); buttons.Children.Add(MenuButton("Stats", window.ShowStats, 50, "#005D51")); buttons.Children.Add(MenuButton("How this App works...", window.ShowInfo, 50, "#007D73"));
         var videos = MenuButton("LORREFEN videos · Open official channel ↗", () => OpenLink("https://www.youtube.com/@Allenex"), 48, "#333741");
         videos.FontSize = 13;
         videos.Margin = new Thickness(10, 30, 10, 0);

@@ -98,9 +98,9 @@ internal static class PhoneUi
         panel.Children.Add(body);
         // Max keeps at least one column so a dialog with no actions still builds a valid grid.
         var row = new System.Windows.Controls.Primitives.UniformGrid { Columns = Math.Max(1, actions.Length) };
-        foreach (var (label2, action) in actions)
+        foreach (var (actionLabel, action) in actions)
         {
-            var button = PlainButton(label2, action, "#43474F", "#E3E3E3");
+            var button = PlainButton(actionLabel, action, "#43474F", "#E3E3E3");
             button.Height = 65;
             row.Children.Add(button);
         }
@@ -173,9 +173,9 @@ internal sealed class PhonePage : Grid
         var page = new StackPanel { Width = 340, Margin = new Thickness(10, 0, 10, 10) };
         System.Windows.Automation.AutomationProperties.SetName(page, title);
         page.Children.Add(PhoneUi.Rounded(list, 340));
-        var button2 = PhoneUi.PlainButton("Cancel", Dismiss, "#0049D8", "#FFFFFF");
-        button2.Height = 55; button2.FontSize = 21; button2.FontWeight = FontWeights.Bold;
-        var cancel = PhoneUi.Rounded(button2, 340);
+        var cancelButton = PhoneUi.PlainButton("Cancel", Dismiss, "#0049D8", "#FFFFFF");
+        cancelButton.Height = 55; cancelButton.FontSize = 21; cancelButton.FontWeight = FontWeights.Bold;
+        var cancel = PhoneUi.Rounded(cancelButton, 340);
         cancel.Margin = new (0, 10, 0, 0);
         page.Children.Add(cancel);
         Show(page);

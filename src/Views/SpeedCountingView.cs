@@ -131,9 +131,9 @@ public sealed class SpeedCountingView : UserControl
         root.RowDefinitions.Add(new() { Height = GridLength.Auto });
         root.RowDefinitions.Add(new());
         root.Children.Add(Ui.Header("Counting Drill", duringSession ? ResumeFromSettings : _window.ShowHome));
-        ScrollViewer sc = Ui.Scroll(body);
-        Grid.SetRow(sc, 1);
-        root.Children.Add(sc);
+        ScrollViewer scroll = Ui.Scroll(body);
+        Grid.SetRow(scroll, 1);
+        root.Children.Add(scroll);
         _screen.Content = root;
     }
 
