@@ -100,7 +100,7 @@ internal sealed class AnimatedTable : Canvas
                 };
                 // New cards start at the shoe corner (top right) and animate to their slot; with
                 // no animation they appear in place.
-                Canvas.SetLeft(image, animated ? Width - placement.Width - (PhoneLayout ? 0 : 110 / 22) : placement.X);
+                Canvas.SetLeft(image, animated ? Width - placement.Width - (PhoneLayout ? 0 : 5) : placement.X);
                 Canvas.SetTop(image, animated ? (PhoneLayout ? 0 : 20) : placement.Y);
                 Children.Add(image);
                 _cards.Add((owner, index), image);

@@ -437,9 +437,8 @@ public sealed class GameView : UserControl
         {
             numberOfHands = number;
             UpdateBank();
-            foreach (var pair in new[] { (one, 1), (two, 2) })
+            foreach (var (b, value) in new[] { (one, 1), (two, 2) })
             {
-                var b = pair.Item1; int value = pair.Item2;
                 b.Style = (Style)Application.Current.FindResource("PrimaryButton");
                 b.Height = 48;
                 b.Margin = new Thickness(0, 8, 0, 8);
