@@ -42,10 +42,10 @@ public sealed class GameView : UserControl
         Game = new BlackjackGame(window.State, initialShoe);
         AnimationCompletion = Task.CompletedTask;
         _root.Children.Add(Ui.ImageBackground("game_dashboard_background.png"));
-        // The transparent background makes the whole table, not just its cards, take the mouse.
         _table.PhoneLayout = true;
         _table.HorizontalAlignment = HorizontalAlignment.Left;
         _table.VerticalAlignment = VerticalAlignment.Top;
+        // The transparent background makes the whole table, not just its cards, take the mouse.
         _table.Background = Brushes.Transparent;
         _root.Children.Add(_table);
         _tray = (Image)_trayHolder.Child;
